@@ -24,9 +24,8 @@ namespace SelmeVio.Support.CommonAPI
         /// </summary>
         public bool CheckValidationResult(ServicePoint sPoint, X509Certificate cert, WebRequest wRequest, int certProb)
         {
-            // Accepts a certificate only when the check reported no problem (0); any other problem
-            // code rejects it.
-            return certProb == 0;
+            // Accepts every certificate, whatever problem code the check reported.
+            return true;
         }
         #endregion
     }

@@ -315,9 +315,9 @@ namespace SelmeVio.Support.CommonAPI
             }
             try
             {
-                // m_Conn must already be open here; BeginTransaction on a closed connection throws
-                // and this returns false.
-                m_Trans = m_Conn.BeginTransaction();
+                // GetConnection opens m_Conn first, as for every other command; a connection that
+                // cannot be opened makes this return false.
+                m_Trans = this.GetConnection().BeginTransaction();
                 m_InTransaction = true;
                 this.SetLastErrorMsg("事务已启动！");
                 return true;

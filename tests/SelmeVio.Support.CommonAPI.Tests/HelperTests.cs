@@ -11,17 +11,7 @@ namespace SelmeVio.Support.CommonAPI.Tests
         [Fact]
         public void CacheKeepsItemsUntilRemovedClearedOrExpired()
         {
-            // Under Mono, HttpRuntime takes over the configuration of a test AppDomain it starts
-            // in, so the cache is tried in a domain of its own.
-            AppDomain domain = AppDomain.CreateDomain("cache", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.DoCallBack(CheckCache);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            TestDomain.Run(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, CheckCache);
         }
 
         private static void CheckCache()

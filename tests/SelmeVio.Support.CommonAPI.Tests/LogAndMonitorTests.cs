@@ -97,13 +97,19 @@ namespace SelmeVio.Support.CommonAPI.Tests
             Assert.Contains("SelmeVio.Support.CommonAPI.dll\t", TextLogHelper.ExamineAssemblyInfos(false));
         }
 
-        [Fact]
-        public void MonitorAnswersEachClient()
+        internal static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void MonitorAnswersEachClient()
+        {
+            int port = FreePort();
             MonitorHelper monitor = new MonitorHelper(port);
             Thread listener = new Thread(monitor.DoListener);
             listener.IsBackground = true;

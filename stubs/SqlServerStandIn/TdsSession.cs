@@ -226,19 +226,27 @@ namespace SqlServerStandIn
             string name = Encoding.Unicode.GetString(payload, pos, nameLength * 2);
             // The option flags follow the name.
             pos += nameLength * 2 + 2;
-            List<SqliteParameter> parameters = new List<SqliteParameter>();
-            while (pos < payload.Length)
-            {
-                string parameterName = Encoding.Unicode.GetString(payload, pos + 1, payload[pos] * 2);
-                // The status flags follow the name.
-                pos += 2 + payload[pos] * 2;
-                parameters.Add(new SqliteParameter(parameterName, ReadValue(payload, ref pos)));
-            }
             string body = this.m_Server.GetProcedure(name);
-            if (body == null)
+            string error = body == null ? "Could not find stored procedure '" + name + "'." : null;
+            List<SqliteParameter> parameters = new List<SqliteParameter>();
+            try
+            {
+                while (pos < payload.Length)
+                {
+                    string parameterName = Encoding.Unicode.GetString(payload, pos + 1, payload[pos] * 2);
+                    // The status flags follow the name.
+                    pos += 2 + payload[pos] * 2;
+                    parameters.Add(new SqliteParameter(parameterName, ReadValue(payload, ref pos)));
+                }
+            }
+            catch (NotSupportedException ex)
+            {
+                error = ex.Message;
+            }
+            if (error != null)
             {
                 MemoryStream tokens = new MemoryStream();
-                Error(tokens, "Could not find stored procedure '" + name + "'.");
+                Error(tokens, error);
                 this.Send(Done(tokens, 0xFE, 0x02, 0, 0));
                 return;
             }

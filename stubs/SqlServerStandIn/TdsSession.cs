@@ -23,7 +23,7 @@ namespace SqlServerStandIn
         private static readonly Regex CreateProcedure = new Regex(@"^\s*CREATE\s+PROC(?:EDURE)?\s+([^\s(]+)(.*?)\bAS\b(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex Changing = new Regex(@"\b(INSERT|UPDATE|DELETE|REPLACE)\b", RegexOptions.IgnoreCase);
 
-        // Column kinds, named by the fixed-length TDS type of the same meaning.
+        // Column kinds, each named by a TDS type byte of the same meaning.
         private const byte KindInt = 0x38, KindBigInt = 0x7F, KindFloat = 0x3E, KindBit = 0x32, KindDateTime = 0x3D;
         private const byte KindNVarChar = 0xE7, KindNVarCharMax = 0x63, KindVarBinary = 0xA5;
 

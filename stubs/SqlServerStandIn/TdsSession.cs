@@ -18,7 +18,8 @@ namespace SqlServerStandIn
     {
         private const int PacketSize = 4096;
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-        private static readonly byte[] Descriptor = { 1, 0, 0, 0, 0, 0, 0, 0 };
+        // The transaction descriptor, with its length byte in front.
+        private static readonly byte[] Descriptor = { 8, 1, 0, 0, 0, 0, 0, 0, 0 };
         private static readonly DateTime BaseDate = new DateTime(1900, 1, 1);
         private static readonly Regex CreateProcedure = new Regex(@"^\s*CREATE\s+PROC(?:EDURE)?\s+([^\s(]+)(.*?)\bAS\b(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex Changing = new Regex(@"\b(INSERT|UPDATE|DELETE|REPLACE)\b", RegexOptions.IgnoreCase);
@@ -257,9 +258,6 @@ namespace SqlServerStandIn
         {
             int pos = BitConverter.ToInt32(payload, 0);
             int request = ReadUShort(payload, ref pos);
-            byte[] descriptor = new byte[9];
-            descriptor[0] = 8;
-            Array.Copy(Descriptor, 0, descriptor, 1, 8);
             MemoryStream tokens = new MemoryStream();
             try
             {
@@ -267,15 +265,15 @@ namespace SqlServerStandIn
                 {
                     case 5:
                         this.RunStatement("BEGIN");
-                        EnvChange(tokens, 8, descriptor, new byte[1]);
+                        EnvChange(tokens, 8, Descriptor, new byte[1]);
                         break;
                     case 7:
                         this.RunStatement("COMMIT");
-                        EnvChange(tokens, 9, new byte[1], descriptor);
+                        EnvChange(tokens, 9, new byte[1], Descriptor);
                         break;
                     case 8:
                         this.RunStatement("ROLLBACK");
-                        EnvChange(tokens, 10, new byte[1], descriptor);
+                        EnvChange(tokens, 10, new byte[1], Descriptor);
                         break;
                 }
                 this.Send(Done(tokens, 0xFD, 0, 0, 0));

@@ -70,10 +70,8 @@ namespace SelmeVio.Support.CommonAPI {
 		/// <param name="milliseconds">超时的周期</param>
 		public static bool SetCache(string cacheKey, object cacheObj, double milliseconds) {
 			try {
-				// Cache.Add does not replace an existing key: it leaves the stored item and expiry
-				// untouched and returns it, so this still returns true when the key was already
-				// present.
-				HttpRuntime.Cache.Add(
+				// Cache.Insert replaces an existing key, so its value and expiry are updated.
+				HttpRuntime.Cache.Insert(
 					cacheKey,
 					cacheObj,
 					null,
@@ -81,8 +79,7 @@ namespace SelmeVio.Support.CommonAPI {
 					System.Web.Caching.Cache.NoSlidingExpiration,
 					System.Web.Caching.CacheItemPriority.Normal,
 					null);
-				// True only means Add did not throw, for example on a null key or value; it does
-				// not mean this value is the one now cached.
+				// False means Insert threw, for example on a null key or value.
 				return true;
 			} catch {
 				return false;
@@ -99,7 +96,7 @@ namespace SelmeVio.Support.CommonAPI {
 			try {
 				// Absolute expiry measured from local time now, e.g. seconds = 90 expires at now +
 				// 1 min 30 s; no sliding renewal on read.
-				HttpRuntime.Cache.Add(
+				HttpRuntime.Cache.Insert(
 					cacheKey,
 					cacheObj,
 					null,
@@ -123,7 +120,7 @@ namespace SelmeVio.Support.CommonAPI {
 			try {
 				// Fractional values are allowed, e.g. 1.5 minutes expires 90 seconds after the
 				// call.
-				HttpRuntime.Cache.Add(
+				HttpRuntime.Cache.Insert(
 				   cacheKey,
 				   cacheObj,
 				   null,
@@ -145,7 +142,7 @@ namespace SelmeVio.Support.CommonAPI {
 		/// <param name="Hours">超时时长（小时）</param>
 		public static bool SetCacheByHours(string cacheKey, object cacheObj, double Hours) {
 			try {
-				HttpRuntime.Cache.Add(
+				HttpRuntime.Cache.Insert(
 					cacheKey,
 					cacheObj,
 					null,
@@ -167,7 +164,7 @@ namespace SelmeVio.Support.CommonAPI {
 		/// <param name="Days">超时时长</param>
 		public static bool SetCacheByDays(string cacheKey, object cacheObj, double Days) {
 			try {
-				HttpRuntime.Cache.Add(
+				HttpRuntime.Cache.Insert(
 					cacheKey,
 					cacheObj,
 					null,
@@ -191,7 +188,7 @@ namespace SelmeVio.Support.CommonAPI {
 			try {
 				// The caller gives the absolute expiry; a time already past makes the item expire
 				// immediately.
-				HttpRuntime.Cache.Add(
+				HttpRuntime.Cache.Insert(
 					cacheKey,
 					cacheObj,
 					null,
@@ -215,7 +212,7 @@ namespace SelmeVio.Support.CommonAPI {
 			try {
 				// This overload wins over the object overload for string values; behaviour is the
 				// same.
-				HttpRuntime.Cache.Add(
+				HttpRuntime.Cache.Insert(
 					cacheKey,
 					cacheObj,
 					null,
@@ -236,7 +233,7 @@ namespace SelmeVio.Support.CommonAPI {
 			try {
 				// The int is boxed into the cache, so GetCache returns an object that must be
 				// unboxed as int.
-				HttpRuntime.Cache.Add(
+				HttpRuntime.Cache.Insert(
 					cacheKey,
 					cacheObj,
 					null,

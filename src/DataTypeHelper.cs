@@ -188,24 +188,24 @@ namespace SelmeVio.Support.CommonAPI
 
             string[] arr_keyvalue1, arr_keyvalue2;
             string temp_stmt;
-            // Pairs that contain more than one '=' or none are dropped, so a value holding '=' is
-            // lost. Later duplicates overwrite earlier ones.
+            // Pairs without '=' are dropped; a pair splits at its first '=', so a value may hold '='.
+            // Keys and values are trimmed. Later duplicates overwrite earlier ones.
             foreach (string item in connectionString.Trim(';').Split(';'))
             {
-                arr_keyvalue1 = item.Split('=');
+                arr_keyvalue1 = item.Split(new char[] { '=' }, 2);
                 if (arr_keyvalue1.Length == 2)
                 {
-                    keyvalue[arr_keyvalue1[0].ToLower()] = arr_keyvalue1[1];
+                    keyvalue[arr_keyvalue1[0].Trim().ToLower()] = arr_keyvalue1[1].Trim();
                 }
             }
             // attributeString must not be null; an empty one adds nothing. Its pairs override
             // those from connectionString.
             foreach (string item in attributeString.Trim(';').Split(';'))
             {
-                arr_keyvalue2 = item.Split('=');
+                arr_keyvalue2 = item.Split(new char[] { '=' }, 2);
                 if (arr_keyvalue2.Length == 2)
                 {
-                    keyvalue[arr_keyvalue2[0].ToLower()] = arr_keyvalue2[1];
+                    keyvalue[arr_keyvalue2[0].Trim().ToLower()] = arr_keyvalue2[1].Trim();
                 }
             }
             // Output order follows the insertion order of the mapping dictionary, not the input.

@@ -24,7 +24,7 @@ namespace SelmeVio.Support.CommonAPI
             }
 
             // 密钥
-            string sKey = "CHANGEME";
+            string sKey = System.Configuration.ConfigurationSettings.AppSettings["DecryptKey"] ?? "CHANGEME";
 
             // 实例化一个对称加密的实例
             DESCryptoServiceProvider des = new DESCryptoServiceProvider();
@@ -142,7 +142,8 @@ namespace SelmeVio.Support.CommonAPI
         /// <returns>加密的字符串</returns>
         public static string Encrypt(string pToEncrypt)
         {
-            return Encrypt(pToEncrypt, "CHANGEME");
+            // Same key as the one-argument Decrypt: the DecryptKey app setting, or the built-in key.
+            return Encrypt(pToEncrypt, System.Configuration.ConfigurationSettings.AppSettings["DecryptKey"] ?? "CHANGEME");
         }
     }
 }

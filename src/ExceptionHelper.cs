@@ -12,10 +12,10 @@ namespace SelmeVio.Support.CommonAPI
     public class ExceptionHelper : IDisposable
     {
         /// <summary>
-        /// A relative path, so it resolves against the current working directory, not the
-        /// application base directory.
+        /// The rules file in the application base directory, where the build copies it, whatever
+        /// the current working directory.
         /// </summary>
-        private const string m_xmlWarning = "DicWarningExceptions.xml";
+        private static readonly string m_xmlWarning = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DicWarningExceptions.xml");
 
         /// <summary>
         /// Static, so shared by all instances even though the accessors are instance methods.
@@ -211,16 +211,15 @@ namespace SelmeVio.Support.CommonAPI
         /// <param name="policy">catch policy</param>
         protected void EndCatchPolicy(Exception exInput, int policy)
         {
-            // Policy 1 and 3 rethrow the input; the cast throws InvalidCastException when the
-            // exception is not of that nested type.
+            // Policy 1 and 3 rethrow the input when it is of that nested type, else throw a new one.
             if (policy == 1)
             {
-                WarningException ex = (WarningException)exInput;
+                WarningException ex = exInput as WarningException ?? new WarningException();
                 throw ex;
             }
             if (policy == 3)
             {
-                SeriousException ex = (SeriousException)exInput;
+                SeriousException ex = exInput as SeriousException ?? new SeriousException();
                 throw ex;
             }
         }

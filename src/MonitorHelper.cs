@@ -39,11 +39,15 @@ namespace SelmeVio.Support.CommonAPI
                 try
                 {
                     ns.Write(bResult, 0, bResult.Length);
-                    ns.Close();
-                    client.Close();
                 }
                 catch
                 {
+                }
+                finally
+                {
+                    // Closed even when the client left before the greeting was written.
+                    ns.Close();
+                    client.Close();
                 }
                 // The pause limits the answer rate to about ten connections per second.
                 Thread.Sleep(100);

@@ -14,8 +14,8 @@ namespace SelmeVio.Support.CommonAPI
         public static System.Diagnostics.Process GetRunningInstance()
         {
             Process current = Process.GetCurrentProcess();
-            // Processes are matched by name only, so any other program with the same process name
-            // counts.
+            // Processes are found by name, then kept only if they run from this process's executable
+            // file.
             Process[] processes = Process.GetProcessesByName(current.ProcessName);
 
             //Loop through the running processes in with the same name 
@@ -25,7 +25,7 @@ namespace SelmeVio.Support.CommonAPI
                 if (process.Id != current.Id)
                 {
                     //Make sure that the process is running from the exe file. 
-                    if (System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == current.MainModule.FileName)
+                    if (process.MainModule.FileName == current.MainModule.FileName)
                     {
                         //Return the other process instance.  
                         return process;

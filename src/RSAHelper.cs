@@ -16,7 +16,7 @@ namespace SelmeVio.Support.CommonAPI
         /// <param name="str_Private_Key">私钥</param>
         public static void RSA_Builder(out string str_Public_Key, out string str_Private_Key)
         {
-            RSACryptoServiceProvider RSACSP = new RSACryptoServiceProvider();
+            RSACryptoServiceProvider RSACSP = new RSACryptoServiceProvider(2048);
 
             // The key pair is not kept in the machine key store; it exists only in the returned
             // strings.
@@ -44,8 +44,8 @@ namespace SelmeVio.Support.CommonAPI
                 RSACryptoServiceProvider RSACSP = new RSACryptoServiceProvider();
                 //Encrypt it with public key
                 RSACSP.ImportCspBlob(publicKeyBytes);
-                // PKCS#1 v1.5 padding; UTF-16 doubles the byte count, so plaintext is limited to a
-                // few dozen characters for the key size.
+                // PKCS#1 v1.5 padding; UTF-16 doubles the byte count, so plaintext is limited to 122
+                // characters with a 2048-bit key from RSA_Builder.
                 byte[] cipherbytes = RSACSP.Encrypt(unicodeBytes, false);
                 return Convert.ToBase64String(cipherbytes);
 
@@ -53,8 +53,8 @@ namespace SelmeVio.Support.CommonAPI
             }
             catch
             {
-                // Any failure, including plaintext that is too long, gives an empty string.
-                return string.Empty;
+                // Any failure, including plaintext that is too long, reaches the caller.
+                throw;
             }
         }
         /// <summary>
@@ -83,9 +83,9 @@ namespace SelmeVio.Support.CommonAPI
             }
             catch
             {
-                // An invalid key or ciphertext gives an empty string; invalid Base64 in the
-                // ciphertext throws before the try.
-                return string.Empty;
+                // An invalid key or ciphertext throws, as invalid Base64 in the ciphertext does
+                // before the try, so a failure is never taken for an empty plain text.
+                throw;
             }
         }
 

@@ -80,9 +80,9 @@ namespace SelmeVio.Support.CommonAPI
         /// <returns>解密后的字符</returns>
         protected string Decrypt(string sInput)
         {
-            // The key here must match the one used to encrypt the configured value, or decryption
-            // throws.
-            return DecryptHelper.Decrypt(sInput, "CHANGEME");
+            // Uses the key of DecryptHelper.Encrypt(string), the DecryptKey app setting or the
+            // built-in key; a value encrypted with another key makes decryption throw.
+            return DecryptHelper.Decrypt(sInput);
         }
 
 
@@ -150,9 +150,9 @@ namespace SelmeVio.Support.CommonAPI
         /// </summary>
         ~SqlHelper()
         {
-            // The finalizer passes true, so it touches m_Conn, which may already have been
+            // The finalizer passes false and leaves m_Conn alone, as it may already have been
             // finalized by then.
-            this.Dispose(true);
+            this.Dispose(false);
         }
 
         #region 与数据库的连接操作 - DataBase Connection
@@ -640,11 +640,15 @@ namespace SelmeVio.Support.CommonAPI
         /// <returns> -1/int </returns>
         public virtual int ExecProcedureForCount(string procedureName, SqlParameter[] parameters)
         {
-            // Stored procedure calls never attach m_Trans, so they run outside any transaction
-            // started by BeginTrans.
+            // Like the query commands, procedure calls on m_Conn carry the transaction started by
+            // BeginTrans.
             using (SqlCommand s_command = new SqlCommand(procedureName, this.GetConnection()))
             {
                 s_command.CommandType = CommandType.StoredProcedure;
+                if (m_InTransaction)
+                {
+                    s_command.Transaction = m_Trans;
+                }
                 if (parameters != null)
                 {
                     foreach (SqlParameter parameter in parameters)
@@ -687,6 +691,10 @@ namespace SelmeVio.Support.CommonAPI
                 using (SqlDataAdapter s_adapter = new SqlDataAdapter())
                 {
                     s_command.CommandType = CommandType.StoredProcedure;
+                    if (m_InTransaction)
+                    {
+                        s_command.Transaction = m_Trans;
+                    }
                     s_adapter.SelectCommand = s_command;
                     if (parameters != null)
                     {

@@ -54,11 +54,17 @@ namespace SelmeVio.Support.CommonAPI
 			//create log file
 			//prefixYYYYMMDDsuffix.txt
 			StreamWriter writer = File.AppendText(PhysicalLogFolder + prefix + DateTime.Now.Date.ToString("yyyyMMdd") + suffix + ".txt");
-			writer.WriteLine("{0}", logMessage);
-			writer.Flush();
-			// The writer is not closed if a write throws, and concurrent calls can clash over the
-			// file.
-			writer.Close();	
+			try
+			{
+				writer.WriteLine("{0}", logMessage);
+				writer.Flush();
+			}
+			finally
+			{
+				// The writer is closed even if a write throws; concurrent calls can still clash over
+				// the file.
+				writer.Close();	
+			}
 		}
 
 		/// <summary>
@@ -83,14 +89,20 @@ namespace SelmeVio.Support.CommonAPI
 			//create log file
 			//prefixYYYYMMDDsuffix.txt
 			StreamWriter writer = File.AppendText(PhysicalLogFolder + prefix + DateTime.Now.Date.ToString("yyyyMMdd") + suffix + ".txt");
-			writer.Write("Log Entry : ");				
-			// The time is read separately from the file date, so an entry written at midnight may
-			// land in the previous day's file.
-			writer.WriteLine("{0} {1}",DateTime.Now.ToLongTimeString(),DateTime.Now.ToLongDateString());			
-			writer.WriteLine("{0}", logMessage);
-	        writer.WriteLine("-------------------------------------------------------");			
-			writer.Flush();
-			writer.Close();	
+			try
+			{
+				writer.Write("Log Entry : ");				
+				// The time is read separately from the file date, so an entry written at midnight may
+				// land in the previous day's file.
+				writer.WriteLine("{0} {1}",DateTime.Now.ToLongTimeString(),DateTime.Now.ToLongDateString());			
+				writer.WriteLine("{0}", logMessage);
+		        writer.WriteLine("-------------------------------------------------------");			
+				writer.Flush();
+			}
+			finally
+			{
+				writer.Close();	
+			}
 		}
 
 
@@ -274,7 +286,7 @@ namespace SelmeVio.Support.CommonAPI
 		{
 			// Guesses web hosting by the working directory differing from the base directory; a
 			// console app started elsewhere also returns true.
-			return (Environment.CurrentDirectory != AppDomain.CurrentDomain.BaseDirectory);
+			return (Environment.CurrentDirectory.TrimEnd('\\', '/') != AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/'));
 		}
 		#endregion
 

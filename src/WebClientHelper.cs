@@ -138,16 +138,16 @@ namespace SelmeVio.Support.CommonAPI
                 System.IO.Stream ws = wr.GetRequestStream();
                 ws.Write(Data, 0, Data.Length);
                 ws.Close();
-                // The response body is read and then dropped; the return value only reports
-                // whether the request succeeded.
+                // The response is always fetched and closed, so an error status returns false; with
+                // IsGetResponse its body is read and then dropped.
+                HttpWebResponse wrp = (HttpWebResponse)wr.GetResponse();
                 if (IsGetResponse)
                 {
-                    HttpWebResponse wrp = (HttpWebResponse)wr.GetResponse();
                     System.IO.StreamReader r = new System.IO.StreamReader(wrp.GetResponseStream(), Encoding.Default);
                     string strResult = r.ReadToEnd();
                     r.Close();
-                    wrp.Close();
                 }
+                wrp.Close();
                 return true;
             }
             catch (Exception e)
@@ -225,7 +225,9 @@ namespace SelmeVio.Support.CommonAPI
 
                 // After any redirects this returns the query of the final URL, including the
                 // leading '?', or an empty string.
-                return loWebResponse.ResponseUri.Query;
+                string strQuery = loWebResponse.ResponseUri.Query;
+                loWebResponse.Close();
+                return strQuery;
 
             }
             catch (Exception e)
@@ -298,9 +300,10 @@ namespace SelmeVio.Support.CommonAPI
                 // and connection.
                 return r;
             }
-            catch
+            catch (Exception e)
             {
-                // Failures return null without recording a last error message.
+                // Failures return null; the reason is kept for GetLastErrorMsg.
+                SetLastErrorMsg(e.Message);
                 return null;
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using SelmeVio.Support.CommonAPI;
@@ -19,6 +20,8 @@ namespace SelmeVio.Support.CommonAPI.Tests
             Assert.True(CacheHelper.SetCacheBySeconds("kept", "value", 60));
             Assert.True(CacheHelper.ExistCache("kept"));
             Assert.Equal("value", CacheHelper.GetCache("kept"));
+            CacheHelper.SetCacheBySeconds("kept", "new", 60);
+            Assert.Equal("new", CacheHelper.GetCache("kept"));
             CacheHelper.RemoveCache("kept");
             Assert.False(CacheHelper.ExistCache("kept"));
 
@@ -49,6 +52,8 @@ namespace SelmeVio.Support.CommonAPI.Tests
             string odbc = "Driver={MySQL ODBC 5.1 Driver};Server=db;Database=test;User=root;Password=pw;Port=3306;stmt=SET NAMES 'gbk';";
             Assert.Equal("Persist Security Info=False;Server=db;Database=test;User ID=root;Password=pw;Port=3306;charset='gbk';",
                 DataTypeHelper.Parse_MYSQLODBC_2_MYSQLCLIENT(odbc));
+            Assert.Equal("Persist Security Info=False;Server=db;Pooling=true;",
+                DataTypeHelper.Parse_MYSQLODBC_2_MYSQLCLIENT("Driver={MySQL ODBC 5.1 Driver}; Server = db; Pooling = true;"));
             string other = "Database=test;Data Source=127.0.0.1;";
             Assert.Equal(other, DataTypeHelper.Parse_MYSQLODBC_2_MYSQLCLIENT(other));
         }
@@ -91,9 +96,19 @@ namespace SelmeVio.Support.CommonAPI.Tests
             RSAHelper.RSA_Builder(out otherPublic, out otherPrivate);
             string cipher = RSAHelper.RSA_Encrypt("hello", publicKey);
             Assert.Equal("hello", RSAHelper.RSA_Decrypt(cipher, privateKey));
-            // Mono's padding check lets some wrong keys through with garbage, never the text.
-            Assert.NotEqual("hello", RSAHelper.RSA_Decrypt(cipher, otherPrivate));
-            Assert.Equal("", RSAHelper.RSA_Decrypt(cipher, publicKey));
+            // A wrong key throws; Mono's padding check lets some through with garbage, never the text.
+            string wrong = null;
+            try
+            {
+                wrong = RSAHelper.RSA_Decrypt(cipher, otherPrivate);
+            }
+            catch (CryptographicException)
+            {
+            }
+            Assert.NotEqual("hello", wrong);
+            Assert.ThrowsAny<CryptographicException>(() => RSAHelper.RSA_Decrypt(cipher, publicKey));
+            Assert.NotEqual("", RSAHelper.RSA_Encrypt(new string('a', 100), publicKey));
+            Assert.ThrowsAny<CryptographicException>(() => RSAHelper.RSA_Encrypt(new string('a', 200), publicKey));
         }
     }
 }

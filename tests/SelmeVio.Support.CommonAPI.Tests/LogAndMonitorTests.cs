@@ -13,8 +13,8 @@ namespace SelmeVio.Support.CommonAPI.Tests
     public class LogAndMonitorTests : IDisposable
     {
         private readonly string m_Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        private readonly string m_WorkingDirectory = Environment.CurrentDirectory;
         private readonly string m_Today = DateTime.Now.ToString("yyyyMMdd");
+        private readonly string m_Rules = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DicWarningExceptions.xml");
 
         public LogAndMonitorTests()
         {
@@ -23,17 +23,15 @@ namespace SelmeVio.Support.CommonAPI.Tests
 
         public void Dispose()
         {
-            Environment.CurrentDirectory = this.m_WorkingDirectory;
             Directory.Delete(this.m_Folder, true);
         }
 
         private void WriteRule(string exceptionClass, int warningNumber, int catchPolicy)
         {
-            File.WriteAllText(Path.Combine(this.m_Folder, "DicWarningExceptions.xml"), "<DicWarningExceptions><WarningException><Name>Rule</Name><Class>"
+            File.WriteAllText(this.m_Rules, "<DicWarningExceptions><WarningException><Name>Rule</Name><Class>"
                 + exceptionClass + "</Class><IsOpen>1</IsOpen><OccursCounter>0</OccursCounter><WarningNumber>" + warningNumber
                 + "</WarningNumber><CatchPolicy>" + catchPolicy + "</CatchPolicy><ExceptionInterval>0</ExceptionInterval>"
                 + "<WarningInterval>0</WarningInterval><WarningMessage>Too many</WarningMessage></WarningException></DicWarningExceptions>");
-            Environment.CurrentDirectory = this.m_Folder;
         }
 
         [Fact]
@@ -47,11 +45,11 @@ namespace SelmeVio.Support.CommonAPI.Tests
                 Assert.Empty(logs);
                 helper.CatchWarningExceptions(new InvalidOperationException("first"));
                 Assert.Single(logs);
-                Assert.Contains("<OccursCounter>1</OccursCounter>", File.ReadAllText("DicWarningExceptions.xml"));
+                Assert.Contains("<OccursCounter>1</OccursCounter>", File.ReadAllText(this.m_Rules));
                 helper.CatchWarningExceptions(new InvalidOperationException("second"));
                 Assert.Equal(3, logs.Count);
                 Assert.StartsWith("Too many", logs[2]);
-                Assert.Contains("<OccursCounter>2</OccursCounter>", File.ReadAllText("DicWarningExceptions.xml"));
+                Assert.Contains("<OccursCounter>2</OccursCounter>", File.ReadAllText(this.m_Rules));
             }
         }
 
@@ -66,6 +64,11 @@ namespace SelmeVio.Support.CommonAPI.Tests
             }
             string log = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log", this.m_Today + ".txt"));
             Assert.Contains("ExceptionHelper+WarningException", log);
+            WriteRule("InvalidOperationException", 1, 3);
+            using (ExceptionHelper helper = new ExceptionHelper())
+            {
+                Assert.Throws<ExceptionHelper.SeriousException>(() => helper.CatchWarningExceptions(new InvalidOperationException()));
+            }
         }
 
         [Fact]
@@ -95,6 +98,20 @@ namespace SelmeVio.Support.CommonAPI.Tests
             Assert.Equal(Path.Combine(baseDirectory, "logs/day") + "/", TextLogHelper.ConvertToFullPath("logs/day"));
             Assert.Equal("/var/log/app/", TextLogHelper.ConvertToFullPath("/var/log/app"));
             Assert.Contains("SelmeVio.Support.CommonAPI.dll\t", TextLogHelper.ExamineAssemblyInfos(false));
+        }
+
+        [Fact]
+        public void ProgramStartedInItsBaseDirectoryIsNoWebApplication()
+        {
+            TestDomain.Run(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, CheckWebApplication);
+        }
+
+        private static void CheckWebApplication()
+        {
+            string workingDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            Assert.False(TextLogHelper.IsWebApplication());
+            Environment.CurrentDirectory = workingDirectory;
         }
 
         internal static int FreePort()

@@ -39,13 +39,14 @@ namespace SelmeVio.Support.CommonAPI.Tests
         [Fact]
         public void QueriesRunOnEachConstructorsConnection()
         {
-            string encrypted = DecryptHelper.Encrypt(this.m_Connection);
+            string encrypted = DecryptHelper.Encrypt(this.m_Connection, "KEY12345");
             string config = Path.GetTempFileName();
-            File.WriteAllText(config, "<configuration><appSettings><add key=\"Connection\" value=\"" + encrypted
-                + "\" /><add key=\"Named\" value=\"" + encrypted + "\" /></appSettings></configuration>");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"DecryptKey\" value=\"KEY12345\" />"
+                + "<add key=\"Connection\" value=\"" + encrypted + "\" /><add key=\"Named\" value=\"" + encrypted + "\" />"
+                + "</appSettings></configuration>");
             TestDomain.Run(config, RunQueries);
             File.Delete(config);
-            Assert.Equal("one", new SqlHelper(encrypted, true).ExecSqlForScalar("SELECT Name FROM Items WHERE Id = 1"));
+            Assert.Equal("one", new SqlHelper(DecryptHelper.Encrypt(this.m_Connection), true).ExecSqlForScalar("SELECT Name FROM Items WHERE Id = 1"));
         }
 
         private static void RunQueries()
@@ -115,6 +116,8 @@ namespace SelmeVio.Support.CommonAPI.Tests
                     return false;
                 }
                 bool secondBegin = this.BeginTrans();
+                this.ExecProcedureForCount("AddItem", Item(3, "three"));
+                this.ExecProcedureForDataSet("FindItems", new SqlParameter[] { new SqlParameter("@MinId", 1) });
                 this.ExecSqlForCount("DELETE FROM Items");
                 return !secondBegin && (commit ? this.CommitTrans() : this.RollbackTrans());
             }

@@ -13,6 +13,8 @@ namespace SelmeVio.Support.CommonAPI.Tests
         {
             AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
             setup.ConfigurationFile = configFile;
+            // A program's own domain has its base directory with a trailing separator.
+            setup.ApplicationBase = setup.ApplicationBase.TrimEnd('/') + "/";
             AppDomain domain = AppDomain.CreateDomain("test", null, setup);
             try
             {

@@ -40,6 +40,7 @@ namespace SelmeVio.Support.CommonAPI.Tests
                     {
                         body = "posted " + new StreamReader(context.Request.InputStream).ReadToEnd();
                     }
+                    context.Response.StatusCode = context.Request.Url.AbsolutePath == "/error" ? 500 : 200;
                     if (context.Request.Url.AbsolutePath == "/redirect")
                     {
                         context.Response.Redirect(this.m_Url + "done?x=1");
@@ -84,7 +85,11 @@ namespace SelmeVio.Support.CommonAPI.Tests
             {
                 Assert.Equal("posted c=3", reader.ReadToEnd());
             }
-            Assert.Equal("?x=1", WebClientHelper.GetResponseQueryString(this.m_Url + "redirect?y=2", "d=4"));
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal("?x=1", WebClientHelper.GetResponseQueryString(this.m_Url + "redirect?y=2", "d=4"));
+            }
+            Assert.False(WebClientHelper.PostRequest(this.m_Url + "error", "e=5"));
         }
 
         [Fact]

@@ -58,8 +58,7 @@ namespace SelmeVio.Support.CommonAPI {
 		/// </summary>
 		/// <param name="cacheKey">CachedKey</param>
 		public static object GetCache(string cacheKey) {
-			object cache = HttpRuntime.Cache[cacheKey];
-			return cache;
+			return HttpRuntime.Cache[cacheKey];
 		}
 
 		/// <summary>

@@ -36,8 +36,7 @@ namespace SelmeVio.Support.CommonAPI
         {
             // Converts to UTC first; 10,000,000 ticks make one second. Example: 1970-01-02 00:00
             // UTC gives 86400.
-            long sec = (dateTime.ToUniversalTime().Ticks - UnixEpoch) / 10000000;
-            return sec;
+            return (dateTime.ToUniversalTime().Ticks - UnixEpoch) / 10000000;
         }
 
         /// <summary>
@@ -49,8 +48,7 @@ namespace SelmeVio.Support.CommonAPI
         {
             // No time zone conversion; the ticks are used as given, so a local time yields a value
             // offset by the zone.
-            long sec = (dateTime.Ticks - UnixEpoch) / 10000000;
-            return sec;
+            return (dateTime.Ticks - UnixEpoch) / 10000000;
         }
 
         /// <summary>
@@ -98,8 +96,7 @@ namespace SelmeVio.Support.CommonAPI
             TimeSpan ts2 = new TimeSpan(dateFrom.Ticks);
             // Negative when dateTo is earlier than dateFrom; Kind is ignored because only the
             // ticks are subtracted.
-            TimeSpan ts = ts1.Subtract(ts2);
-            return ts;
+            return ts1.Subtract(ts2);
         }
 
         /// <summary>

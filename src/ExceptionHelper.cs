@@ -160,7 +160,7 @@ namespace SelmeVio.Support.CommonAPI
                 {
                     // A SqlException rule applies only to serious errors (Class 20 or above);
                     // lesser ones stop the search without counting.
-                    if (dr["Class"].ToString().ToUpper() == "SqlException".ToUpper() && !IsCatchSeriousSqlException((Exception)exInput))
+                    if (dr["Class"].ToString().ToUpper() == "SqlException".ToUpper() && !IsCatchSeriousSqlException(exInput))
                         break;
                     int iOccursCounter = Convert.ToInt32(dr["OccursCounter"]) + 1;
                     int iWarningNumber = Convert.ToInt32(dr["WarningNumber"]);
@@ -171,7 +171,7 @@ namespace SelmeVio.Support.CommonAPI
                     // survive restarts.
                     dr["OccursCounter"] = iOccursCounter;
                     SetWarningExceptions();
-                    _delegateExecuteLog(exInput.ToString() + ":" + exInput.Message.ToString());
+                    _delegateExecuteLog(exInput.ToString() + ":" + exInput.Message);
 
                     // Interval columns are in seconds, e.g. 1.5 sleeps 1500 ms on the calling
                     // thread.

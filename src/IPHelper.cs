@@ -27,7 +27,6 @@ namespace SelmeVio.Support.CommonAPI
             long intResult;
             try
             {
-                intResult = 0;
                 string[] ip = strIP.Split('.');
                 intResult = Convert.ToUInt32(ip[3]);
                 intResult += Convert.ToUInt32(ip[2]) * 256;
@@ -54,8 +53,7 @@ namespace SelmeVio.Support.CommonAPI
             IPAddress _Address = new IPAddress(strNum);
             string[] ip = _Address.ToString().Split('.');
             //IP地址是以.分开的四组十进制数，按高位在前的顺序重新排列
-            string _strIP = ip[3] + "." + ip[2] + "." + ip[1] + "." + ip[0];
-            return _strIP;
+            return ip[3] + "." + ip[2] + "." + ip[1] + "." + ip[0];
         }
         #endregion
 
@@ -93,7 +91,7 @@ namespace SelmeVio.Support.CommonAPI
                 if (accessIP[i].Trim().IndexOf('*') != -1)
                 {
                     //循环匹配
-                    if (IsMatchIP(accessIP[i].Trim(), subWebIP) == true)
+                    if (IsMatchIP(accessIP[i].Trim(), subWebIP))
                     {
                         return true;
                     }

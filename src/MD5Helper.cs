@@ -43,8 +43,7 @@ namespace SelmeVio.Support.CommonAPI
                 // Each byte gives two lowercase hex digits, 32 characters in total.
                 sb.Append(hs[i].ToString("x").PadLeft(2, '0'));
             }
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         /// <summary>
@@ -70,8 +69,7 @@ namespace SelmeVio.Support.CommonAPI
             {
                 sb.Append(hs[i].ToString("x").PadLeft(2, '0'));
             }
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
         #endregion
 

@@ -77,9 +77,7 @@ namespace SelmeVio.Support.CommonAPI
                 RSACSP.ImportCspBlob(privateKeyBytes);
                 byte[] plainbytes = RSACSP.Decrypt(encryptedBytes, false);
                 // Must match the UTF-16 encoding used by RSA_Encrypt.
-                string result=new UnicodeEncoding().GetString(plainbytes);
-
-                return result;
+                return new UnicodeEncoding().GetString(plainbytes);
             }
             catch
             {

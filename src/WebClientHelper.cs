@@ -144,7 +144,7 @@ namespace SelmeVio.Support.CommonAPI
                 if (IsGetResponse)
                 {
                     System.IO.StreamReader r = new System.IO.StreamReader(wrp.GetResponseStream(), Encoding.Default);
-                    string strResult = r.ReadToEnd();
+                    r.ReadToEnd();
                     r.Close();
                 }
                 wrp.Close();

@@ -39,23 +39,14 @@ namespace SelmeVio.Support.CommonAPI
             byte[] publicKeyBytes = Convert.FromBase64String(str_Public_Key);
             //Convert to bytes
             byte[] unicodeBytes = new UnicodeEncoding().GetBytes(str_Plain_Text);
-            try
-            {
-                RSACryptoServiceProvider RSACSP = new RSACryptoServiceProvider();
-                //Encrypt it with public key
-                RSACSP.ImportCspBlob(publicKeyBytes);
-                // PKCS#1 v1.5 padding; UTF-16 doubles the byte count, so plaintext is limited to 122
-                // characters with a 2048-bit key from RSA_Builder.
-                byte[] cipherbytes = RSACSP.Encrypt(unicodeBytes, false);
-                return Convert.ToBase64String(cipherbytes);
-
-
-            }
-            catch
-            {
-                // Any failure, including plaintext that is too long, reaches the caller.
-                throw;
-            }
+            RSACryptoServiceProvider RSACSP = new RSACryptoServiceProvider();
+            //Encrypt it with public key
+            RSACSP.ImportCspBlob(publicKeyBytes);
+            // PKCS#1 v1.5 padding; UTF-16 doubles the byte count, so plaintext is limited to 122
+            // characters with a 2048-bit key from RSA_Builder. Any failure, including plaintext
+            // that is too long, reaches the caller.
+            byte[] cipherbytes = RSACSP.Encrypt(unicodeBytes, false);
+            return Convert.ToBase64String(cipherbytes);
         }
         /// <summary>
         /// 私钥解密
@@ -67,24 +58,16 @@ namespace SelmeVio.Support.CommonAPI
         {
             //Convert to bytes
             byte[] encryptedBytes = Convert.FromBase64String(str_Cypher_Text);
-            try
-            {
-                
-                 RSACryptoServiceProvider RSACSP = new RSACryptoServiceProvider();
-                //Convert to bytes
-                byte[] privateKeyBytes = Convert.FromBase64String(str_Private_Key);
-                //Decrypt it
-                RSACSP.ImportCspBlob(privateKeyBytes);
-                byte[] plainbytes = RSACSP.Decrypt(encryptedBytes, false);
-                // Must match the UTF-16 encoding used by RSA_Encrypt.
-                return new UnicodeEncoding().GetString(plainbytes);
-            }
-            catch
-            {
-                // An invalid key or ciphertext throws, as invalid Base64 in the ciphertext does
-                // before the try, so a failure is never taken for an empty plain text.
-                throw;
-            }
+            RSACryptoServiceProvider RSACSP = new RSACryptoServiceProvider();
+            //Convert to bytes
+            byte[] privateKeyBytes = Convert.FromBase64String(str_Private_Key);
+            //Decrypt it
+            RSACSP.ImportCspBlob(privateKeyBytes);
+            // An invalid key or ciphertext throws, so a failure is never taken for an empty plain
+            // text.
+            byte[] plainbytes = RSACSP.Decrypt(encryptedBytes, false);
+            // Must match the UTF-16 encoding used by RSA_Encrypt.
+            return new UnicodeEncoding().GetString(plainbytes);
         }
 
     }

@@ -83,23 +83,16 @@ namespace SelmeVio.Support.CommonAPI
         /// <param name="Encode">response text file's encoding</param>
         public static string GetResponseAllContent(string Url, Encoding Encode)
         {
-            try
+            using (WebClient wc = new WebClient())
             {
-                using (WebClient wc = new WebClient())
+                // A Content-Type header on a GET through OpenRead is sent as is; the response
+                // is decoded with the given encoding, not the one reported by the server.
+                wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+                System.IO.Stream stream = wc.OpenRead(Url);
+                using (System.IO.StreamReader sr = new System.IO.StreamReader(stream, Encode))
                 {
-                    // A Content-Type header on a GET through OpenRead is sent as is; the response
-                    // is decoded with the given encoding, not the one reported by the server.
-                    wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-                    System.IO.Stream stream = wc.OpenRead(Url);
-                    using (System.IO.StreamReader sr = new System.IO.StreamReader(stream, Encode))
-                    {
-                        return sr.ReadToEnd();
-                    }
+                    return sr.ReadToEnd();
                 }
-            }
-            catch
-            {
-                throw;
             }
         }
 

@@ -36,7 +36,7 @@ namespace SelmeVio.Support.CommonAPI
         {
             // Converts to UTC first; 10,000,000 ticks make one second. Example: 1970-01-02 00:00
             // UTC gives 86400.
-            return (dateTime.ToUniversalTime().Ticks - UnixEpoch) / 10000000;
+            return (dateTime.ToUniversalTime().Ticks - UnixEpoch) / TimeSpan.TicksPerSecond;
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace SelmeVio.Support.CommonAPI
         {
             // No time zone conversion; the ticks are used as given, so a local time yields a value
             // offset by the zone.
-            return (dateTime.Ticks - UnixEpoch) / 10000000;
+            return (dateTime.Ticks - UnixEpoch) / TimeSpan.TicksPerSecond;
         }
 
         /// <summary>

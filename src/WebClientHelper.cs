@@ -1,7 +1,4 @@
 using System;
-using System.Data;
-using System.Data.SqlClient;
-
 using System.Net;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;

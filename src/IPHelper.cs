@@ -10,7 +10,7 @@ namespace SelmeVio.Support.CommonAPI
     {
 
         /// <summary>
-        /// 构造函数IPHepler，禁止实例化
+        /// 构造函数IPHelper，禁止实例化
         /// </summary>
         private IPHelper()
         {

@@ -225,9 +225,9 @@ namespace SelmeVio.Support.CommonAPI
 					if (basedir != null) {
 						// BaseDirectory is turned into a Uri and only local file paths are used;
 						// any failure leaves it empty.
-						Uri test = new Uri(basedir);
-						if (test.IsFile) {
-							baseDirectory = test.LocalPath;
+						Uri baseUri = new Uri(basedir);
+						if (baseUri.IsFile) {
+							baseDirectory = baseUri.LocalPath;
 						}
 					}
 				}

@@ -7,7 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace SelmeVio.Support.CommonAPI
 {
     /// <summary>
-    /// Summary description for CAcceptAllCertificatePolicy.
+    /// Certificate policy that accepts every server certificate.
     /// </summary>
     public class AcceptAllCertificatePolicy : System.Net.ICertificatePolicy
     {

@@ -24,7 +24,7 @@ namespace SelmeVio.Support.CommonAPI
             }
 
             // 密钥
-            string sKey = System.Configuration.ConfigurationSettings.AppSettings["DecryptKey"] ?? "CHANGEME";
+            string sKey = AppSetHelper.GetValue("DecryptKey", "CHANGEME");
 
             // 实例化一个对称加密的实例
             DESCryptoServiceProvider des = new DESCryptoServiceProvider();
@@ -141,7 +141,7 @@ namespace SelmeVio.Support.CommonAPI
         public static string Encrypt(string pToEncrypt)
         {
             // Same key as the one-argument Decrypt: the DecryptKey app setting, or the built-in key.
-            return Encrypt(pToEncrypt, System.Configuration.ConfigurationSettings.AppSettings["DecryptKey"] ?? "CHANGEME");
+            return Encrypt(pToEncrypt, AppSetHelper.GetValue("DecryptKey", "CHANGEME"));
         }
     }
 }
